@@ -869,7 +869,8 @@ internal sealed class WinDesk : Form
                     return new { Total = row["TotalVisibleMemorySize"], Free = row["FreePhysicalMemory"], Caption = Convert.ToString(row["Caption"]), Build = Convert.ToString(row["BuildNumber"]), Architecture = Convert.ToString(row["OSArchitecture"]) };
                 }).FirstOrDefault();
                 // Filter by the current OS drive instead of assuming C:.
-                string systemDrive = Path.GetPathRoot(Environment.SystemDirectory);
+                // Windows names it in SystemDrive; Mono's SystemDirectory is empty.
+                string systemDrive = Environment.GetEnvironmentVariable("SystemDrive") + "\\";
                 var drives = Read("SELECT DeviceID,FreeSpace,Size FROM Win32_LogicalDisk WHERE DriveType=3", delegate(ManagementObject row)
                 {
                     return new { Name = Convert.ToString(row["DeviceID"]), Free = row["FreeSpace"], Total = row["Size"] };
@@ -1396,11 +1397,13 @@ internal sealed class WinDesk : Form
     // capacity; values the firmware does not report are shown as unavailable.
     private static BatteryDetails ReadBattery()
     {
-        System.Windows.Forms.PowerStatus power = System.Windows.Forms.SystemInformation.PowerStatus;
+        // Mono's X11 driver has no power status: null counts as unknown, and the WMI reads still run.
+        System.Windows.Forms.PowerStatus power = null;
+        try { power = System.Windows.Forms.SystemInformation.PowerStatus; } catch (NotImplementedException) { }
         // BatteryChargeStatus.Unknown has every flag bit set, NoSystemBattery included, so the
         // flag test alone would report "no battery" whenever the status is unknown. Excluding
         // Unknown leaves those machines to the WMI reads below.
-        if ((power.BatteryChargeStatus & System.Windows.Forms.BatteryChargeStatus.NoSystemBattery) != 0 && power.BatteryChargeStatus != System.Windows.Forms.BatteryChargeStatus.Unknown)
+        if (power != null && (power.BatteryChargeStatus & System.Windows.Forms.BatteryChargeStatus.NoSystemBattery) != 0 && power.BatteryChargeStatus != System.Windows.Forms.BatteryChargeStatus.Unknown)
         {
             return new BatteryDetails { Text = "Máy không có pin." };
         }
@@ -1428,14 +1431,14 @@ internal sealed class WinDesk : Form
             ? (Nullable<int>)Math.Min(100, (int)Math.Round(100.0 * fullTotal / designTotal))
             : null;
 
-        int runtime = power.BatteryLifeRemaining;
+        int runtime = power == null ? -1 : power.BatteryLifeRemaining;
         // BatteryLifeRemaining is in seconds, and negative means no estimate. Example: 5400 shows
         // as "1 giờ 30 phút". With no estimate, the text depends on whether AC power is connected.
-        string time = runtime >= 0 ? string.Format("{0} giờ {1:00} phút", runtime / 3600, (runtime / 60) % 60) : (power.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Online ? "đang cắm nguồn" : "chưa có ước tính");
-        float battery = power.BatteryLifePercent;
+        string time = runtime >= 0 ? string.Format("{0} giờ {1:00} phút", runtime / 3600, (runtime / 60) % 60) : (power != null && power.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Online ? "đang cắm nguồn" : "chưa có ước tính");
+        float battery = power == null ? -1f : power.BatteryLifePercent;
         // BatteryLifePercent is a fraction from 0 to 1. Anything outside that range, or an Unknown
         // status, is treated as unread.
-        string percent = power.BatteryChargeStatus == System.Windows.Forms.BatteryChargeStatus.Unknown || battery < 0 || battery > 1 ? "chưa đọc được" : battery.ToString("P0");
+        string percent = power == null || power.BatteryChargeStatus == System.Windows.Forms.BatteryChargeStatus.Unknown || battery < 0 || battery > 1 ? "chưa đọc được" : battery.ToString("P0");
         string design = !known || !rows.All(row => row.Design > 0 && row.Design < 4294967295) ? "chưa đọc được" : designTotal.ToString("N0") + " mWh";
         string currentFull = !known || !rows.All(row => row.Full > 0 && row.Full < 4294967295) ? "chưa đọc được" : fullTotal.ToString("N0") + " mWh";
         string cycle = rows.Count > 0 && rows.All(row => row.Cycles != null && row.Cycles < 4294967295)
@@ -1500,7 +1503,7 @@ internal sealed class WinDesk : Form
         return new KeyValuePair<string, string>(title, String.IsNullOrWhiteSpace(value) ? "Chưa đọc được dữ liệu" : value);
     }
 
-    private static List<T> Read<T>(string query, Func<ManagementObject, T> format, string scope = @"root\cimv2")
+    internal static List<T> Read<T>(string query, Func<ManagementObject, T> format, string scope = @"root\cimv2")
     {
         List<T> output = new List<T>();
         try
