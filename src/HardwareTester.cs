@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Media;
-using System.Net;
 using System.Text;
 using System.Windows.Forms;
 
@@ -121,7 +120,9 @@ internal static class HardwareTester
 
     public static string ExportReportHtml(ReportCardData data)
     {
-        Func<string, string> e = delegate(string value) { return WebUtility.HtmlEncode(value ?? "").Replace("\r\n", "<br>"); };
+        // Only the markup characters are escaped, so the Vietnamese text stays readable in the file.
+        Func<string, string> encode = delegate(string value) { return (value ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;"); };
+        Func<string, string> e = delegate(string value) { return encode(value).Replace("\r\n", "<br>"); };
         StringBuilder html = new StringBuilder();
         html.Append("<!DOCTYPE html>\n<html lang=\"vi\"><head><meta charset=\"utf-8\"><title>Phiếu kiểm định laptop</title>\n<style>")
             .Append("body{font-family:'Segoe UI',Arial,sans-serif;color:#1c1f2c;max-width:820px;margin:24px auto;}h1{margin:0;color:#5940c2;}")
@@ -138,7 +139,7 @@ internal static class HardwareTester
         foreach (KeyValuePair<string, string> item in data.Checklist ?? new List<KeyValuePair<string, string>>())
             html.Append("<span class=\"chip\" style=\"background:").Append(ColorTranslator.ToHtml(StateColor(item.Value))).Append("\">").Append(e(item.Key)).Append(": ").Append(e(item.Value)).Append("</span>");
         html.Append("</p>\n<table><tr><td>Nhân viên test</td><td>").Append(e(data.TesterName)).Append("</td></tr><tr><td>Ghi chú ngoại hình</td><td>").Append(e(data.ConditionNote)).Append("</td></tr></table>\n");
-        if (data.FullReportText != null) html.Append("<h3>Thông tin chi tiết</h3><pre>").Append(WebUtility.HtmlEncode(data.FullReportText)).Append("</pre>\n");
+        if (data.FullReportText != null) html.Append("<h3>Thông tin chi tiết</h3><pre>").Append(encode(data.FullReportText)).Append("</pre>\n");
         html.Append("</body></html>\n");
         string fileName = Path.Combine(DesktopFolder(), "PhieuKiemDinh_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".html");
         File.WriteAllText(fileName, html.ToString(), new UTF8Encoding(false));
@@ -156,7 +157,7 @@ internal static class HardwareTester
     {
         return new List<KeyValuePair<string, string>>
         {
-            new KeyValuePair<string, string>("Máy", data.MachineModel), new KeyValuePair<string, string>("Serial", data.Serial),
+            new KeyValuePair<string, string>("Máy", data.MachineModel), new KeyValuePair<string, string>("Mã máy", data.Serial),
             new KeyValuePair<string, string>("CPU", data.Cpu), new KeyValuePair<string, string>("RAM", data.Ram),
             new KeyValuePair<string, string>("GPU", data.Gpu), new KeyValuePair<string, string>("Màn hình", data.Screen),
             new KeyValuePair<string, string>("Pin", data.Battery), new KeyValuePair<string, string>("Sức khỏe ổ cứng", data.StorageHealth),

@@ -6,12 +6,10 @@ using Xunit;
 
 public class OverviewTests
 {
-    private static readonly Lazy<Form> Window = new Lazy<Form>(delegate { return Ui.StartWindow(Ui.TestData("laptop.xml")); });
-
     [Fact]
     public void StartFillsOverviewAndDetailsFromWmi()
     {
-        Form window = Window.Value;
+        Form window = Ui.Window;
         Assert.StartsWith("Cập nhật lúc", Ui.Field<string>(window, "lastReading"));
         Assert.Equal("LENOVO ThinkPad T480", Ui.Run(delegate { return Ui.Field<Label>(window, "deviceName").Text; }));
         Assert.Equal("Microsoft Windows 10 Pro  ·  Serial: PF1ABC23", Ui.Run(delegate { return Ui.Field<Label>(window, "deviceDetails").Text; }));
@@ -35,7 +33,7 @@ public class OverviewTests
     [Fact]
     public void CopyPutsTheReportOnTheClipboard()
     {
-        Form window = Window.Value;
+        Form window = Ui.Window;
         Ui.Click(Ui.Button(window, "Sao chép"));
         Assert.Equal("Đã sao chép thông tin máy.", Ui.Run(delegate { return Ui.Status(window); }));
         Assert.Equal(Ui.Field<string>(window, "report"), Ui.Run(delegate { return Clipboard.GetText(); }));
@@ -44,7 +42,7 @@ public class OverviewTests
     [Fact]
     public void ChecklistItemCyclesThroughItsStates()
     {
-        Form window = Window.Value;
+        Form window = Ui.Window;
         Button item = Ui.Button(window, "Loa:");
         foreach (string state in new[] { "Đạt", "Lỗi", "Chưa test" })
         {
@@ -57,7 +55,7 @@ public class OverviewTests
     [Fact]
     public void SecondClickStopsCpuStress()
     {
-        Form window = Window.Value;
+        Form window = Ui.Window;
         Button stress = Ui.Button(window, "Stress Test CPU");
         Ui.Click(stress);
         Assert.StartsWith("Dừng Stress (30s)", Ui.Run(delegate { return stress.Text; }));
@@ -90,7 +88,7 @@ public class OverviewTests
     [InlineData("HP", "EliteBook 840", "12", "2,2147483648,0", "Còn trống 1 khe\r\nNâng cấp RAM: chưa xác định theo BIOS", "Serial: R90XYZ")]
     public void RamUpgradeAndSerialFollowTheFirmware(string brand, string model, string formFactor, string slots, string upgrade, string serial)
     {
-        Form window = Window.Value;
+        Form window = Ui.Window;
         try
         {
             Ui.Refresh(window, Ui.Repository("<Win32_ComputerSystem><Manufacturer>" + brand + "</Manufacturer><Model>" + model + "</Model></Win32_ComputerSystem>"

@@ -14,6 +14,7 @@ using Xunit;
 internal static class Ui
 {
     private static readonly Form host;
+    private static readonly Lazy<Form> window = new Lazy<Form>(delegate { return StartWindow(TestData("laptop.xml")); });
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
     static Ui()
@@ -39,9 +40,15 @@ internal static class Ui
         host = created;
     }
 
+    // The window that the tests share, refreshed from the test laptop.
+    public static Form Window { get { return window.Value; } }
+
     public static T Run<T>(Func<T> work) { return (T)host.Invoke(work); }
 
     public static void Run(Action work) { host.Invoke(work); }
+
+    // For work that opens a modal box and so doesn't return until it is closed.
+    public static void Post(Action work) { host.BeginInvoke(work); }
 
     public static void WaitUntil(Func<bool> condition, int seconds = 30)
     {
@@ -85,9 +92,19 @@ internal static class Ui
         return file;
     }
 
+    // A new empty folder that Mono takes as the Desktop.
+    public static string NewDesktop()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", folder);
+        return folder;
+    }
+
     public static string TestData(string name)
     {
-        return Path.Combine(Path.GetDirectoryName(typeof(Ui).Assembly.Location), name);
+        // The output folder, not xunit's shadow copy of the assembly.
+        return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
     }
 
     public static string Status(Form window)
