@@ -107,6 +107,11 @@ internal static class Ui
         return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
     }
 
+    public static string RepoFile(string relative)
+    {
+        return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../..", relative));
+    }
+
     public static string Status(Form window)
     {
         return Field<Label>(window, "status").Text;
