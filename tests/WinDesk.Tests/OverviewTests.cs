@@ -9,7 +9,7 @@ public class OverviewTests
     [Fact]
     public void StartFillsOverviewAndDetailsFromWmi()
     {
-        Form window = Ui.Window;
+        Form window = Ui.StartWindow(Ui.TestData("laptop.xml"));
         Assert.StartsWith("Cập nhật lúc", Ui.Field<string>(window, "lastReading"));
         Assert.Equal("LENOVO ThinkPad T480", Ui.Run(delegate { return Ui.Field<Label>(window, "deviceName").Text; }));
         Assert.Equal("Microsoft Windows 10 Pro  ·  Serial: PF1ABC23", Ui.Run(delegate { return Ui.Field<Label>(window, "deviceDetails").Text; }));
@@ -28,6 +28,12 @@ public class OverviewTests
         Assert.Contains("Intel(R) UHD Graphics 620\r\nVRAM riêng: chưa đọc được", report);
         Assert.Contains("Thông số màn hình\r\nMàn hình 1 (chính)\r\nĐộ phân giải: " + Screen.PrimaryScreen.Bounds.Width + " × " + Screen.PrimaryScreen.Bounds.Height + " · Tần số quét: 60 Hz", report);
         Assert.Contains("Mạng\r\nIntel(R) Ethernet I219-V\r\n10.0.0.5", report);
+        // The tabs switch pages: the test page holds the driver scan.
+        Button scan = Ui.Button(window, "Quét lại Driver");
+        Assert.False(Ui.Run(delegate { return scan.Visible; }));
+        Ui.Click(Ui.Button(window, "Test phần cứng"));
+        Assert.True(Ui.Run(delegate { return scan.Visible; }));
+        Ui.Run(delegate { window.Dispose(); });
     }
 
     [Fact]
@@ -152,8 +158,14 @@ public class OverviewTests
     [Fact]
     public void DriverScanListsOnlyDevicesWithAnErrorCode()
     {
+        Form window = Ui.Window;
+        Label result = Ui.Field<Label>(window, "driverLabel");
         Ui.UseRepository(Ui.Repository("<Win32_PnPEntity><Name>Touchpad</Name><ConfigManagerErrorCode type=\"uint32\">0</ConfigManagerErrorCode></Win32_PnPEntity>"
             + "<Win32_PnPEntity><Name>Camera</Name><ConfigManagerErrorCode type=\"uint32\">43</ConfigManagerErrorCode></Win32_PnPEntity>"));
-        Assert.Equal(new[] { "Camera (mã lỗi 43)" }, HardwareTester.CheckDriverIssues());
+        Ui.Click(Ui.Button(window, "Quét lại Driver"));
+        Ui.WaitUntil(delegate { return result.Text == "Phát hiện 1 thiết bị có lỗi:\r\n- Camera (mã lỗi 43)"; });
+        Ui.UseRepository(Ui.Repository(""));
+        Ui.Click(Ui.Button(window, "Quét lại Driver"));
+        Ui.WaitUntil(delegate { return result.Text == "✓ Không phát hiện lỗi driver (Device Manager sạch)."; });
     }
 }
