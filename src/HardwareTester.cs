@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
@@ -267,8 +266,7 @@ internal static class HardwareTester
         const int columns = 16, rows = 10;
         bool[,] done = new bool[columns, rows];
         int count = 0;
-        Form form = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = Screen.FromControl(owner).Bounds, BackColor = SurfaceColor, ForeColor = Color.White, TopMost = true, ShowInTaskbar = false, KeyPreview = true, Text = "Test cảm ứng · 0/" + (columns * rows) + " ô" };
-        typeof(Control).GetProperty("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(form, true, null);
+        Form form = new SmoothForm { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = Screen.FromControl(owner).Bounds, BackColor = SurfaceColor, ForeColor = Color.White, TopMost = true, ShowInTaskbar = false, KeyPreview = true, Text = "Test cảm ứng · 0/" + (columns * rows) + " ô" };
         Action<Point> touch = delegate(Point point)
         {
             int column = point.X * columns / Math.Max(1, form.ClientSize.Width), row = point.Y * rows / Math.Max(1, form.ClientSize.Height);
@@ -329,6 +327,12 @@ internal static class HardwareTester
         tonePlayer.Stop();
         tonePlayer.Dispose();
         tonePlayer = null;
+    }
+
+    // Repainted off-screen, so filling a cell doesn't flicker.
+    private sealed class SmoothForm : Form
+    {
+        public SmoothForm() { DoubleBuffered = true; }
     }
 
     // A laptop keyboard drawn to scale; each key pressed turns green and stays so.
