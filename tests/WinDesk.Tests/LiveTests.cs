@@ -101,11 +101,12 @@ public class LiveTests
     {
         string file = Path.Combine(Path.GetTempPath(), "windesk-test-" + Guid.NewGuid().ToString("N") + ".wav");
         Environment.SetEnvironmentVariable("WINDESK_SOUND_FILE", file);
-        // Closing the window stops the tone that it plays.
+        // Closing the window, once the tone has begun, stops it: a whole tone gives 2.5 s here.
         Form window = Ui.Run(delegate { return (Form)Activator.CreateInstance(typeof(WinDesk), true); });
         Ui.Click(Ui.Button(window, "Cả 2 loa"));
+        Ui.WaitUntil(delegate { return File.Exists(file) && new FileInfo(file).Length > 44; }, 10);
         Ui.Run(delegate { window.Dispose(); });
-        long played = File.Exists(file) ? WaitForSound(file) : 0;
-        Assert.True(played < 44 + 3 * 44100 * 4, played + " bytes played");
+        long played = WaitForSound(file);
+        Assert.True(played < 44 + 2 * 44100 * 4, played + " bytes played");
     }
 }
