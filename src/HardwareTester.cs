@@ -13,11 +13,7 @@ using System.Windows.Forms;
 // screen, keyboard, touch and speaker tests.
 internal static class HardwareTester
 {
-    // The colours of WinDesk's screen, so the sheet matches what the shop saw.
-    private static readonly Color SurfaceColor = Color.FromArgb(28, 31, 44);
-    private static readonly Color ControlColor = Color.FromArgb(42, 46, 62);
-    private static readonly Color SecondaryTextColor = Color.FromArgb(186, 193, 214);
-    private static readonly Color AccentColor = Color.FromArgb(89, 64, 194);
+    private const int SheetWidth = 900, SheetMargin = 32;
     private static readonly Color PassColor = Color.FromArgb(24, 128, 72);
     private static readonly Color FailColor = Color.FromArgb(180, 44, 54);
     private static Bitmap clipboardImage;
@@ -112,7 +108,7 @@ internal static class HardwareTester
 
     public static string SaveReportPng(ReportCardData data)
     {
-        string fileName = Path.Combine(DesktopFolder(), "PhieuKiemDinh_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".png");
+        string fileName = SheetFile(".png");
         using (Bitmap image = DrawReport(data)) image.Save(fileName, ImageFormat.Png);
         return fileName;
     }
@@ -140,16 +136,17 @@ internal static class HardwareTester
         html.Append("</p>\n<table><tr><td>Nhân viên test</td><td>").Append(e(data.TesterName)).Append("</td></tr><tr><td>Ghi chú ngoại hình</td><td>").Append(e(data.ConditionNote)).Append("</td></tr></table>\n");
         if (data.FullReportText != null) html.Append("<h3>Thông tin chi tiết</h3><pre>").Append(encode(data.FullReportText)).Append("</pre>\n");
         html.Append("</body></html>\n");
-        string fileName = Path.Combine(DesktopFolder(), "PhieuKiemDinh_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".html");
+        string fileName = SheetFile(".html");
         File.WriteAllText(fileName, html.ToString(), new UTF8Encoding(false));
         return fileName;
     }
 
-    private static string DesktopFolder()
+    // A file on the Desktop, created if missing, named by the date and time.
+    private static string SheetFile(string extension)
     {
         string folder = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.DoNotVerify);
         Directory.CreateDirectory(folder);
-        return folder;
+        return Path.Combine(folder, "PhieuKiemDinh_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + extension);
     }
 
     private static List<KeyValuePair<string, string>> SheetRows(ReportCardData data)
@@ -164,14 +161,16 @@ internal static class HardwareTester
         };
     }
 
-    private static Color BadgeColor(int level)
+    // Badge levels map to colours: 1 green, 2 amber, 3 red, and any other value the neutral one.
+    internal static Color BadgeColor(int level)
     {
-        return level == 1 ? Color.FromArgb(22, 118, 68) : (level == 2 ? Color.FromArgb(166, 112, 18) : (level == 3 ? Color.FromArgb(178, 42, 54) : ControlColor));
+        return level == 1 ? Color.FromArgb(22, 118, 68) : (level == 2 ? Color.FromArgb(166, 112, 18) : (level == 3 ? Color.FromArgb(178, 42, 54) : WinDesk.ControlColor));
     }
 
-    private static Color StateColor(string state)
+    // A checklist state's colour, on the test page and on the sheet.
+    internal static Color StateColor(string state)
     {
-        return state == "Đạt" ? PassColor : (state == "Lỗi" ? FailColor : ControlColor);
+        return state == "Đạt" ? PassColor : (state == "Lỗi" ? FailColor : WinDesk.ControlColor);
     }
 
     // The sheet is drawn twice: once on a scratch bitmap to learn its height, then for real.
@@ -181,15 +180,14 @@ internal static class HardwareTester
         using (Bitmap scratch = new Bitmap(1, 1))
         using (Graphics graphics = Graphics.FromImage(scratch))
             height = PaintReport(graphics, data);
-        Bitmap image = new Bitmap(900, height);
+        Bitmap image = new Bitmap(SheetWidth, height);
         using (Graphics graphics = Graphics.FromImage(image)) PaintReport(graphics, data);
         return image;
     }
 
     private static int PaintReport(Graphics graphics, ReportCardData data)
     {
-        const int width = 900, margin = 32;
-        graphics.Clear(SurfaceColor);
+        graphics.Clear(WinDesk.SurfaceColor);
         graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
         using (AppFonts fonts = new AppFonts())
         using (Font font = fonts.Create())
@@ -197,48 +195,48 @@ internal static class HardwareTester
         using (Font bold = new Font(font.FontFamily, 11f, FontStyle.Bold))
         using (Font title = new Font(font.FontFamily, 20f, FontStyle.Bold))
         using (SolidBrush text = new SolidBrush(Color.White))
-        using (SolidBrush secondary = new SolidBrush(SecondaryTextColor))
-        using (SolidBrush accent = new SolidBrush(AccentColor))
+        using (SolidBrush secondary = new SolidBrush(WinDesk.SecondaryTextColor))
+        using (SolidBrush accent = new SolidBrush(WinDesk.AccentColor))
         {
-            graphics.FillRectangle(accent, 0, 0, width, 96);
-            graphics.DrawString("PHIẾU KIỂM ĐỊNH LAPTOP", title, text, margin, 16);
-            graphics.DrawString("PelvaNix.example · WinDesk v" + data.AppVersion + " · " + DateTime.Now.ToString("dd/MM/yyyy HH:mm"), body, text, margin, 60);
+            graphics.FillRectangle(accent, 0, 0, SheetWidth, 96);
+            graphics.DrawString("PHIẾU KIỂM ĐỊNH LAPTOP", title, text, SheetMargin, 16);
+            graphics.DrawString("PelvaNix.example · WinDesk v" + data.AppVersion + " · " + DateTime.Now.ToString("dd/MM/yyyy HH:mm"), body, text, SheetMargin, 60);
             float y = 116;
             List<KeyValuePair<string, string>> rows = SheetRows(data);
             rows.Add(new KeyValuePair<string, string>("Nhân viên test", data.TesterName));
             rows.Add(new KeyValuePair<string, string>("Ghi chú ngoại hình", data.ConditionNote));
             foreach (KeyValuePair<string, string> row in rows)
             {
-                RectangleF value = new RectangleF(margin + 170, y, width - 2 * margin - 170, 10000);
+                RectangleF value = new RectangleF(SheetMargin + 170, y, SheetWidth - 2 * SheetMargin - 170, 10000);
                 string shown = String.IsNullOrWhiteSpace(row.Value) ? "—" : row.Value;
-                graphics.DrawString(row.Key, bold, secondary, margin, y);
+                graphics.DrawString(row.Key, bold, secondary, SheetMargin, y);
                 graphics.DrawString(shown, body, text, value);
                 y += Math.Max(22, graphics.MeasureString(shown, body, (int)value.Width).Height) + 8;
             }
             y = PaintChips(graphics, "Đánh giá nhanh", (data.Badges ?? new List<KeyValuePair<string, int>>()).Select(badge => new KeyValuePair<string, Color>(badge.Key, BadgeColor(badge.Value))), bold, text, y + 8);
             y = PaintChips(graphics, "Checklist", (data.Checklist ?? new List<KeyValuePair<string, string>>()).Select(item => new KeyValuePair<string, Color>(item.Key + ": " + item.Value, StateColor(item.Value))), bold, text, y + 8);
-            return (int)Math.Ceiling(y + margin);
+            return (int)Math.Ceiling(y + SheetMargin);
         }
     }
 
     // Coloured chips that wrap across the sheet under a heading; returns the y below them.
     private static float PaintChips(Graphics graphics, string heading, IEnumerable<KeyValuePair<string, Color>> chips, Font font, Brush text, float y)
     {
-        const int width = 900, margin = 32;
-        graphics.DrawString(heading, font, text, margin, y);
+        graphics.DrawString(heading, font, text, SheetMargin, y);
         y += 30;
-        float x = margin;
+        float x = SheetMargin;
         foreach (KeyValuePair<string, Color> chip in chips)
         {
             SizeF size = graphics.MeasureString(chip.Key, font);
             float chipWidth = size.Width + 24;
-            if (x + chipWidth > width - margin && x > margin) { x = margin; y += 40; }
+            if (x + chipWidth > SheetWidth - SheetMargin && x > SheetMargin) { x = SheetMargin; y += 40; }
             using (SolidBrush fill = new SolidBrush(chip.Value)) graphics.FillRectangle(fill, x, y, chipWidth, 32);
             graphics.DrawString(chip.Key, font, text, x + 12, y + (32 - size.Height) / 2);
             x += chipWidth + 8;
         }
         return y + 44;
     }
+
     // Seven full-screen colours show dead pixels, bleed and uneven backlight; a click or key
     // moves on, Esc or the last colour closes.
     public static void ShowScreenTest(Form owner)
@@ -266,7 +264,7 @@ internal static class HardwareTester
         const int columns = 16, rows = 10;
         bool[,] done = new bool[columns, rows];
         int count = 0;
-        Form form = new SmoothForm { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = Screen.FromControl(owner).Bounds, BackColor = SurfaceColor, ForeColor = Color.White, TopMost = true, ShowInTaskbar = false, KeyPreview = true, Text = "Test cảm ứng · 0/" + (columns * rows) + " ô" };
+        Form form = new SmoothForm { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = Screen.FromControl(owner).Bounds, BackColor = WinDesk.SurfaceColor, ForeColor = Color.White, TopMost = true, ShowInTaskbar = false, KeyPreview = true, Text = "Test cảm ứng · 0/" + (columns * rows) + " ô" };
         Action<Point> touch = delegate(Point point)
         {
             int column = point.X * columns / Math.Max(1, form.ClientSize.Width), row = point.Y * rows / Math.Max(1, form.ClientSize.Height);
@@ -283,7 +281,7 @@ internal static class HardwareTester
         {
             float cellWidth = form.ClientSize.Width / (float)columns, cellHeight = form.ClientSize.Height / (float)rows;
             using (SolidBrush fill = new SolidBrush(PassColor))
-            using (Pen grid = new Pen(ControlColor))
+            using (Pen grid = new Pen(WinDesk.ControlColor))
                 for (int column = 0; column < columns; column++)
                     for (int row = 0; row < rows; row++)
                     {
@@ -346,7 +344,7 @@ internal static class HardwareTester
         public KeyboardTestForm(Font font)
         {
             Font = font;
-            BackColor = SurfaceColor;
+            BackColor = WinDesk.SurfaceColor;
             ForeColor = Color.White;
             DoubleBuffered = true;
             StartPosition = FormStartPosition.CenterParent;
@@ -407,7 +405,7 @@ internal static class HardwareTester
             base.OnPaint(e);
             e.Graphics.DrawString(Text + " · bấm lần lượt từng phím, đóng cửa sổ khi xong", Font, Brushes.White, 20, 24);
             using (SolidBrush done = new SolidBrush(PassColor))
-            using (SolidBrush waiting = new SolidBrush(ControlColor))
+            using (SolidBrush waiting = new SolidBrush(WinDesk.ControlColor))
             using (StringFormat center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                 for (int index = 0; index < keys.Count; index++)
                 {

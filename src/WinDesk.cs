@@ -18,11 +18,11 @@ using System.Security.Cryptography;
 internal sealed class WinDesk : Form
 {
     private static readonly Color CanvasColor = Color.FromArgb(15, 17, 26);
-    private static readonly Color SurfaceColor = Color.FromArgb(28, 31, 44);
-    private static readonly Color ControlColor = Color.FromArgb(42, 46, 62);
+    internal static readonly Color SurfaceColor = Color.FromArgb(28, 31, 44);
+    internal static readonly Color ControlColor = Color.FromArgb(42, 46, 62);
     private static readonly Color TextColor = Color.FromArgb(245, 246, 252);
-    private static readonly Color SecondaryTextColor = Color.FromArgb(186, 193, 214);
-    private static readonly Color AccentColor = Color.FromArgb(89, 64, 194);
+    internal static readonly Color SecondaryTextColor = Color.FromArgb(186, 193, 214);
+    internal static readonly Color AccentColor = Color.FromArgb(89, 64, 194);
     private const string Origin = "https://laptop.pelvanix.example";
     private const string AppVersion = "3.2.0";
     private string report;
@@ -282,7 +282,7 @@ internal sealed class WinDesk : Form
                 string state = current == "Chưa test" ? "Đạt" : (current == "Đạt" ? "Lỗi" : "Chưa test");
                 testChecklist[key] = state;
                 btn.Text = key + ": " + state;
-                btn.BackColor = state == "Đạt" ? Color.FromArgb(24, 128, 72) : (state == "Lỗi" ? Color.FromArgb(180, 44, 54) : ControlColor);
+                btn.BackColor = HardwareTester.StateColor(state);
             };
             checklist.Controls.Add(btn);
         }
@@ -576,7 +576,7 @@ internal sealed class WinDesk : Form
         {
             // Badge levels map to colors: 1 green, 2 amber, 3 red, and any other value, such as 0
             // for unknown, the neutral control color.
-            Color bg = b.Value == 1 ? Color.FromArgb(22, 118, 68) : (b.Value == 2 ? Color.FromArgb(166, 112, 18) : (b.Value == 3 ? Color.FromArgb(178, 42, 54) : ControlColor));
+            Color bg = HardwareTester.BadgeColor(b.Value);
             Label chip = new Label
             {
                 Text = "  " + b.Key + "  ",
