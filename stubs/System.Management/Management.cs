@@ -243,7 +243,7 @@ namespace System.Management
             if (!match.Success) return null;
             string value = Regex.Replace(match.Groups["value"].Value, @"\\(.)", "$1");
             return all.FirstOrDefault(row => string.Equals(row.ClassName, match.Groups["class"].Value, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(Convert.ToString(row.Properties.ContainsKey(match.Groups["key"].Value) ? row.Properties[match.Groups["key"].Value] : null, CultureInfo.InvariantCulture), value, StringComparison.OrdinalIgnoreCase));
+                && string.Equals(Convert.ToString(row[match.Groups["key"].Value], CultureInfo.InvariantCulture), value, StringComparison.OrdinalIgnoreCase));
         }
 
         private static List<string> Tokenize(string query)
