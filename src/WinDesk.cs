@@ -571,6 +571,13 @@ internal sealed class WinDesk : Form
         this.lastBadges = badges;
 
         this.healthBadges.SuspendLayout();
+        // Old chips are disposed with their fonts, so a refresh frees the handles it replaces.
+        foreach (Control old in this.healthBadges.Controls.Cast<Control>().ToArray())
+        {
+            Font oldFont = old.Font;
+            old.Dispose();
+            oldFont.Dispose();
+        }
         this.healthBadges.Controls.Clear();
         foreach (KeyValuePair<string, int> b in badges)
         {
