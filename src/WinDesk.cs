@@ -1425,9 +1425,9 @@ internal sealed class WinDesk : Form
         var full = Read("SELECT * FROM BatteryFullChargedCapacity", delegate(ManagementObject row) { return new { Id = Convert.ToString(row["InstanceName"]), Capacity = Convert.ToUInt32(row["FullChargedCapacity"]) }; }, @"root\wmi").ToLookup(row => row.Id, StringComparer.OrdinalIgnoreCase);
         var cycles = Read("SELECT * FROM BatteryCycleCount", delegate(ManagementObject row) { return new { Id = Convert.ToString(row["InstanceName"]), Count = row["CycleCount"] as Nullable<uint> }; }, @"root\wmi").ToLookup(row => row.Id, StringComparer.OrdinalIgnoreCase);
         var rows = batteries.Select(row => new { Design = row.Design, Relative = row.Relative, Full = full[row.Id].Select(item => item.Capacity).FirstOrDefault(), Cycles = cycles[row.Id].Select(item => item.Count).FirstOrDefault() }).ToList();
-        // The value 4294967295 is UInt32.MaxValue, which firmware reports for an unknown field. A
-        // zero or maximal design or full capacity on any row leaves health unknown.
-        bool knownRows = rows.Count > 0 && rows.All(row => row.Design > 0 && row.Design < 4294967295 && row.Full > 0 && row.Full < 4294967295);
+        // Firmware reports UInt32.MaxValue for an unknown field. A zero or maximal design or full
+        // capacity on any row leaves health unknown.
+        bool knownRows = rows.Count > 0 && rows.All(row => row.Design > 0 && row.Design < uint.MaxValue && row.Full > 0 && row.Full < uint.MaxValue);
         bool known = rows.Count > 0 && rows.All(row => !row.Relative);
         long designTotal = rows.Sum(row => (long)row.Design);
         long fullTotal = rows.Sum(row => (long)row.Full);
@@ -1446,9 +1446,9 @@ internal sealed class WinDesk : Form
         // BatteryLifePercent is a fraction from 0 to 1. Anything outside that range, or an Unknown
         // status, is treated as unread.
         string percent = power == null || power.BatteryChargeStatus == System.Windows.Forms.BatteryChargeStatus.Unknown || battery < 0 || battery > 1 ? "chưa đọc được" : battery.ToString("P0");
-        string design = !known || !rows.All(row => row.Design > 0 && row.Design < 4294967295) ? "chưa đọc được" : designTotal.ToString("N0") + " mWh";
-        string currentFull = !known || !rows.All(row => row.Full > 0 && row.Full < 4294967295) ? "chưa đọc được" : fullTotal.ToString("N0") + " mWh";
-        string cycle = rows.Count > 0 && rows.All(row => row.Cycles != null && row.Cycles < 4294967295)
+        string design = !known || !rows.All(row => row.Design > 0 && row.Design < uint.MaxValue) ? "chưa đọc được" : designTotal.ToString("N0") + " mWh";
+        string currentFull = !known || !rows.All(row => row.Full > 0 && row.Full < uint.MaxValue) ? "chưa đọc được" : fullTotal.ToString("N0") + " mWh";
+        string cycle = rows.Count > 0 && rows.All(row => row.Cycles != null && row.Cycles < uint.MaxValue)
             ? string.Join(" / ", rows.Select(row => row.Cycles.Value.ToString("N0")))
             : "chưa đọc được";
         return new BatteryDetails { Health = health, Text = "Pin hiện tại: " + percent + "  ·  Còn khoảng: " + time + "\r\n" +
