@@ -1405,12 +1405,12 @@ internal sealed class WinDesk : Form
     private static BatteryDetails ReadBattery()
     {
         // Mono's X11 driver has no power status: null counts as unknown, and the WMI reads still run.
-        System.Windows.Forms.PowerStatus power = null;
-        try { power = System.Windows.Forms.SystemInformation.PowerStatus; } catch (NotImplementedException) { }
+        PowerStatus power = null;
+        try { power = SystemInformation.PowerStatus; } catch (NotImplementedException) { }
         // BatteryChargeStatus.Unknown has every flag bit set, NoSystemBattery included, so the
         // flag test alone would report "no battery" whenever the status is unknown. Excluding
         // Unknown leaves those machines to the WMI reads below.
-        if (power != null && (power.BatteryChargeStatus & System.Windows.Forms.BatteryChargeStatus.NoSystemBattery) != 0 && power.BatteryChargeStatus != System.Windows.Forms.BatteryChargeStatus.Unknown)
+        if (power != null && (power.BatteryChargeStatus & BatteryChargeStatus.NoSystemBattery) != 0 && power.BatteryChargeStatus != BatteryChargeStatus.Unknown)
         {
             return new BatteryDetails { Text = "Máy không có pin." };
         }
@@ -1441,11 +1441,11 @@ internal sealed class WinDesk : Form
         int runtime = power == null ? -1 : power.BatteryLifeRemaining;
         // BatteryLifeRemaining is in seconds, and negative means no estimate. Example: 5400 shows
         // as "1 giờ 30 phút". With no estimate, the text depends on whether AC power is connected.
-        string time = runtime >= 0 ? string.Format("{0} giờ {1:00} phút", runtime / 3600, (runtime / 60) % 60) : (power != null && power.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Online ? "đang cắm nguồn" : "chưa có ước tính");
+        string time = runtime >= 0 ? string.Format("{0} giờ {1:00} phút", runtime / 3600, (runtime / 60) % 60) : (power != null && power.PowerLineStatus == PowerLineStatus.Online ? "đang cắm nguồn" : "chưa có ước tính");
         float battery = power == null ? -1f : power.BatteryLifePercent;
         // BatteryLifePercent is a fraction from 0 to 1. Anything outside that range, or an Unknown
         // status, is treated as unread.
-        string percent = power == null || power.BatteryChargeStatus == System.Windows.Forms.BatteryChargeStatus.Unknown || battery < 0 || battery > 1 ? "chưa đọc được" : battery.ToString("P0");
+        string percent = power == null || power.BatteryChargeStatus == BatteryChargeStatus.Unknown || battery < 0 || battery > 1 ? "chưa đọc được" : battery.ToString("P0");
         string design = !known || !rows.All(row => row.Design > 0 && row.Design < uint.MaxValue) ? "chưa đọc được" : designTotal.ToString("N0") + " mWh";
         string currentFull = !known || !rows.All(row => row.Full > 0 && row.Full < uint.MaxValue) ? "chưa đọc được" : fullTotal.ToString("N0") + " mWh";
         string cycle = rows.Count > 0 && rows.All(row => row.Cycles != null && row.Cycles < uint.MaxValue)
@@ -1477,7 +1477,7 @@ internal sealed class WinDesk : Form
         DateTime date;
         // The first eight characters of the WMI date string are read as yyyyMMdd and shown as
         // dd/MM/yyyy. Shorter or unparsable values give an empty string.
-        return raw.Length >= 8 && DateTime.TryParseExact(raw.Substring(0, 8), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out date)
+        return raw.Length >= 8 && DateTime.TryParseExact(raw.Substring(0, 8), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out date)
             ? date.ToString("dd/MM/yyyy") : "";
     }
 
@@ -1766,7 +1766,7 @@ internal sealed class WinDesk : Form
             base.OnPaint(e);
             if (Width < 30 || Height < 40) return;
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            System.Drawing.Drawing2D.GraphicsState state = e.Graphics.Save();
+            GraphicsState state = e.Graphics.Save();
             // The icon shrinks only, never grows. Example: a 42 px wide control gives a scale of
             // (42 − 4) / 44 ≈ 0.86, and 53 px gives 1.
             float scale = Math.Min(1f, (Width - 4f) / 44f);
