@@ -918,7 +918,7 @@ internal sealed class WinDesk : Form
                 bool soldered = modules.Count > 0 && modules.Count == deviceCount && modules.All(module => module.FormFactor == 14 || module.FormFactor == 21 || module.FormFactor == 22);
                 // Headroom is the BIOS maximum minus installed memory, never below zero. Example:
                 // 32 GiB maximum with 8 installed gives "thêm +24 GB".
-                double recommendedGiB = Math.Max(0, maximumGiB - memoryGiB);
+                double headroomGiB = Math.Max(0, maximumGiB - memoryGiB);
                 string ramUpgrade;
                 if (latitude5510)
                 {
@@ -931,8 +931,8 @@ internal sealed class WinDesk : Form
                 else if (arrays.Count > 0 && arrays.All(array => array.MaximumKiB != 0) && maximumGiB >= memoryGiB)
                 {
                     // Less than 1 GiB of headroom counts as already at the maximum.
-                    ramUpgrade = recommendedGiB >= 1
-                        ? "Có thể nâng cấp tối đa " + maximumGiB.ToString("0.#") + " GB (thêm +" + recommendedGiB.ToString("0.#") + " GB)"
+                    ramUpgrade = headroomGiB >= 1
+                        ? "Có thể nâng cấp tối đa " + maximumGiB.ToString("0.#") + " GB (thêm +" + headroomGiB.ToString("0.#") + " GB)"
                         : "Đã đạt mức tối đa " + maximumGiB.ToString("0.#") + " GB (BIOS)";
                 }
                 else
@@ -952,12 +952,12 @@ internal sealed class WinDesk : Form
                 }
                 string ramDetails = ramSlots;
                 if (memorySpeeds.Length != 0) ramDetails += " · " + string.Join<uint>(" / ", memorySpeeds) + " MT/s";
-                List<string> logicalDrives = drive == null ? new List<string>() : ReadSystemDriveModels(drive.Name);
+                List<string> driveModels = drive == null ? new List<string>() : ReadSystemDriveModels(drive.Name);
                 // Disk size is in decimal GB here, bytes divided by 10⁹.
                 string systemDiskInfo = drive == null ? "" : drive.Name + " · " + (Convert.ToDouble(drive.Total) / 1e9).ToString("0.#") + " GB";
-                if (logicalDrives.Count > 0)
+                if (driveModels.Count > 0)
                 {
-                    systemDiskInfo = string.Join(" / ", logicalDrives) + " · " + systemDiskInfo;
+                    systemDiskInfo = string.Join(" / ", driveModels) + " · " + systemDiskInfo;
                 }
                 Dictionary<string, ulong> videoMemory = HardwareDetails.ReadVideoMemory();
                 List<string> video = Read("SELECT Name,DriverVersion FROM Win32_VideoController", delegate(ManagementObject row)
@@ -1296,10 +1296,10 @@ internal sealed class WinDesk : Form
         Match ultra = Regex.Match(name, @"Core(?:\(TM\))?\s+Ultra\s+\d+\s+(\d)\d{2}", RegexOptions.IgnoreCase);
         if (ultra.Success)
         {
-            string year = ultra.Groups[1].Value;
-            if (year == "1") return "Core Ultra Đời 1 (2024)";
-            if (year == "2") return "Core Ultra Đời 2 (2024–2025)";
-            return "Core Ultra Đời " + year + " (2025+)";
+            string generation = ultra.Groups[1].Value;
+            if (generation == "1") return "Core Ultra Đời 1 (2024)";
+            if (generation == "2") return "Core Ultra Đời 2 (2024–2025)";
+            return "Core Ultra Đời " + generation + " (2025+)";
         }
 
         Match intelGeneration = Regex.Match(name, @"i[3579]-(\d{4,5})", RegexOptions.IgnoreCase);
@@ -1323,8 +1323,8 @@ internal sealed class WinDesk : Form
         Match coreSeries = Regex.Match(name, @"Core(?:\(TM\))?\s+[357]\s+(\d)\d{2}[A-Z]", RegexOptions.IgnoreCase);
         if (coreSeries.Success)
         {
-            string year = coreSeries.Groups[1].Value;
-            return year == "1" ? "Core Series 1 (2024)" : "Core Series " + year + " (2025+)";
+            string generation = coreSeries.Groups[1].Value;
+            return generation == "1" ? "Core Series 1 (2024)" : "Core Series " + generation + " (2025+)";
         }
 
         Match ryzenAi = Regex.Match(name, @"Ryzen\s+AI\s+\d+.*?(\d)\d{2}", RegexOptions.IgnoreCase);
@@ -1428,13 +1428,13 @@ internal sealed class WinDesk : Form
         // Firmware reports UInt32.MaxValue for an unknown field. A zero or maximal design or full
         // capacity on any row leaves health unknown.
         bool knownRows = rows.Count > 0 && rows.All(row => row.Design > 0 && row.Design < uint.MaxValue && row.Full > 0 && row.Full < uint.MaxValue);
-        bool known = rows.Count > 0 && rows.All(row => !row.Relative);
+        bool inMilliwattHours = rows.Count > 0 && rows.All(row => !row.Relative);
         long designTotal = rows.Sum(row => (long)row.Design);
         long fullTotal = rows.Sum(row => (long)row.Full);
         // Health is the summed full capacity over the summed design capacity, capped at 100.
         // Example: 47,600 over 56,000 gives 85, shown as wear of 15%. With mixed or relative units
         // the ratio is only trusted for a single battery.
-        Nullable<int> health = knownRows && (known || rows.Count == 1)
+        Nullable<int> health = knownRows && (inMilliwattHours || rows.Count == 1)
             ? (Nullable<int>)Math.Min(100, (int)Math.Round(100.0 * fullTotal / designTotal))
             : null;
 
@@ -1446,8 +1446,8 @@ internal sealed class WinDesk : Form
         // BatteryLifePercent is a fraction from 0 to 1. Anything outside that range, or an Unknown
         // status, is treated as unread.
         string percent = power == null || power.BatteryChargeStatus == BatteryChargeStatus.Unknown || battery < 0 || battery > 1 ? "chưa đọc được" : battery.ToString("P0");
-        string design = !known || !rows.All(row => row.Design > 0 && row.Design < uint.MaxValue) ? "chưa đọc được" : designTotal.ToString("N0") + " mWh";
-        string currentFull = !known || !rows.All(row => row.Full > 0 && row.Full < uint.MaxValue) ? "chưa đọc được" : fullTotal.ToString("N0") + " mWh";
+        string design = !inMilliwattHours || !rows.All(row => row.Design > 0 && row.Design < uint.MaxValue) ? "chưa đọc được" : designTotal.ToString("N0") + " mWh";
+        string currentFull = !inMilliwattHours || !rows.All(row => row.Full > 0 && row.Full < uint.MaxValue) ? "chưa đọc được" : fullTotal.ToString("N0") + " mWh";
         string cycle = rows.Count > 0 && rows.All(row => row.Cycles != null && row.Cycles < uint.MaxValue)
             ? string.Join(" / ", rows.Select(row => row.Cycles.Value.ToString("N0")))
             : "chưa đọc được";
