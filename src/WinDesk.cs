@@ -380,7 +380,7 @@ internal sealed class WinDesk : Form
             scanBtn.Enabled = false;
             driverLabel.ForeColor = SecondaryTextColor;
             driverLabel.Text = "Đang quét Device Manager…";
-            List<string> issues = await Task.Run(new Func<List<string>>(HardwareTester.CheckDriverIssues));
+            List<string> issues = await Task.Run(HardwareTester.CheckDriverIssues);
             ApplyDriverResult(issues);
             scanBtn.Enabled = true;
         };
