@@ -176,21 +176,23 @@ internal static class HardwareTester
     // The sheet is drawn twice: once on a scratch bitmap to learn its height, then for real.
     private static Bitmap DrawReport(ReportCardData data)
     {
-        int height;
-        using (Bitmap scratch = new Bitmap(1, 1))
-        using (Graphics graphics = Graphics.FromImage(scratch))
-            height = PaintReport(graphics, data);
-        Bitmap image = new Bitmap(SheetWidth, height);
-        using (Graphics graphics = Graphics.FromImage(image)) PaintReport(graphics, data);
-        return image;
+        using (AppFonts fonts = new AppFonts())
+        using (Font font = fonts.Create())
+        {
+            int height;
+            using (Bitmap scratch = new Bitmap(1, 1))
+            using (Graphics graphics = Graphics.FromImage(scratch))
+                height = PaintReport(graphics, data, font);
+            Bitmap image = new Bitmap(SheetWidth, height);
+            using (Graphics graphics = Graphics.FromImage(image)) PaintReport(graphics, data, font);
+            return image;
+        }
     }
 
-    private static int PaintReport(Graphics graphics, ReportCardData data)
+    private static int PaintReport(Graphics graphics, ReportCardData data, Font font)
     {
         graphics.Clear(WinDesk.SurfaceColor);
         graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-        using (AppFonts fonts = new AppFonts())
-        using (Font font = fonts.Create())
         using (Font body = new Font(font.FontFamily, 11f))
         using (Font bold = new Font(font.FontFamily, 11f, FontStyle.Bold))
         using (Font title = new Font(font.FontFamily, 20f, FontStyle.Bold))
